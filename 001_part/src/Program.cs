@@ -390,6 +390,7 @@ internal static class Program
         updater.ArgumentList.Add(Environment.ProcessId.ToString());
         updater.ArgumentList.Add("--install-dir");
         updater.ArgumentList.Add(installDir);
+        updater.Environment["LOCALCOMMANDER_STATE_DIR"] = credentialDir;
         Process.Start(updater);
         Log($"Updater started for build={remote.BuildId}");
         return true;
@@ -537,8 +538,8 @@ internal static class Program
     var partial = destination + ".part";
     try
     {
-      await using (var input = await response.Content.ReadAsStreamAsync())
-      await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+      using (var input = await response.Content.ReadAsStreamAsync())
+      using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, true))
       {
         await input.CopyToAsync(output);
         await output.FlushAsync();
