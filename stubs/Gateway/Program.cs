@@ -89,8 +89,9 @@ app.MapGet("/device/releases/windows", (HttpRequest request, string? buildId) =>
 
 app.MapGet("/releases/BrideMexSetup.exe", () => release is null ? Results.NotFound() : Results.File(installer, "application/octet-stream"));
 
+await app.StartAsync();
 Console.WriteLine($"Gateway stand-in on http://localhost:{port} and https://localhost:{tlsPort}; state {state}.");
-app.Run();
+await app.WaitForShutdownAsync();
 
 string NewCode()
 {
