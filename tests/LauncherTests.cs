@@ -32,6 +32,23 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public async Task TrayExitEndsTheLauncherWithItsChildren()
+    {
+        // A system tray at the top left of the screen holds the launcher's icon.
+        sandbox.Start("trayer", "--edge", "top", "--align", "left", "--widthtype", "request", "--height", "32");
+        sandbox.Install(sandbox.InstallDir, "b1", "1.0.0");
+        sandbox.StartGateway();
+        await sandbox.PairAsync();
+        Process launcher = sandbox.Launcher();
+        Assert.True(sandbox.WaitFor(() => sandbox.Log("launcher.log").Contains("MCP and relay are online."), 90), sandbox.Log("launcher.log"));
+
+        // A right click opens the tray menu, where Up selects its last item, Exit.
+        sandbox.Exit(sandbox.Start("xdotool", "mousemove", "12", "14", "click", "3", "sleep", "1", "key", "Up", "Return"));
+        sandbox.Exit(launcher);
+        Assert.Empty(sandbox.Processes("runtime"));
+    }
+
+    [Fact]
     public void UnpairedOrUnreadableCredentialOpensPairingAndExits()
     {
         sandbox.Install(sandbox.InstallDir, "b1", "1.0.0");

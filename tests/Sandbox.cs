@@ -7,7 +7,8 @@ using System.Text.Json;
 
 /// <summary>
 /// A test's own HOME, with the installs, programs and gateway stand-in that it starts there. Dispose
-/// ends every process whose command line names that HOME, with its tree, and removes the HOME.
+/// ends every process that it started or whose command line names that HOME, with its tree, and
+/// removes the HOME.
 /// </summary>
 public sealed class Sandbox : IDisposable
 {
@@ -15,6 +16,7 @@ public sealed class Sandbox : IDisposable
     public readonly string Home = Path.Combine(Path.GetTempPath(), "bridemex-test-" + Guid.NewGuid().ToString("N"));
     public readonly string GatewayUrl = "http://localhost:18790";
     private readonly List<string> output = new List<string>();
+    private readonly List<Process> started = new List<Process>();
 
     public string Data => Path.Combine(Home, ".local", "share");
     public string State => Path.Combine(Data, "BrideMex");
@@ -22,7 +24,7 @@ public sealed class Sandbox : IDisposable
 
     public Process Start(string file, params string[] arguments)
     {
-        ProcessStartInfo start = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardOutput = true };
+        ProcessStartInfo start = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string argument in arguments)
         {
             start.ArgumentList.Add(argument);
@@ -32,8 +34,11 @@ public sealed class Sandbox : IDisposable
         // The programs run as the same user as the tests: one DPAPI key and one certificate store.
         start.Environment["XDG_CONFIG_HOME"] = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         Process process = Process.Start(start)!;
+        started.Add(process);
         process.OutputDataReceived += (_, line) => { lock (output) output.Add(line.Data ?? ""); };
+        process.ErrorDataReceived += (_, line) => { lock (output) output.Add(line.Data ?? ""); };
         process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
         return process;
     }
 
@@ -112,7 +117,7 @@ public sealed class Sandbox : IDisposable
     {
         for (int pass = 0; pass < 3; pass++)
         {
-            foreach (int pid in Processes())
+            foreach (int pid in Processes().Concat(started.Where(process => !process.HasExited).Select(process => process.Id)))
             {
                 try
                 {
