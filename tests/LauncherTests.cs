@@ -9,13 +9,10 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task PairedLauncherRunsMcpAndRelayAndRestartsThem()
     {
-        sandbox.Install(sandbox.InstallDir, "b1", "1.0.0");
-        sandbox.StartGateway();
-        await sandbox.PairAsync();
         DirectoryInfo oldUpdate = Directory.CreateDirectory(Path.Combine(sandbox.State, "updates", "b0"));
         oldUpdate.LastWriteTimeUtc = DateTime.UtcNow.AddDays(-8);
         DirectoryInfo recentUpdate = Directory.CreateDirectory(Path.Combine(sandbox.State, "updates", "b1"));
-        sandbox.Launcher();
+        await sandbox.StartPairedLauncherAsync();
 
         Assert.True(sandbox.WaitFor(() => sandbox.Log("launcher.log").Contains("relay Local MCP offers 1 tools."), 90), sandbox.Log("launcher.log"));
         Assert.Contains("MCP and relay are online.", sandbox.Log("launcher.log"));
@@ -36,10 +33,7 @@ public sealed class LauncherTests : IDisposable
     {
         // A system tray at the top left of the screen holds the launcher's icon.
         sandbox.Start("trayer", "--edge", "top", "--align", "left", "--widthtype", "request", "--height", "32");
-        sandbox.Install(sandbox.InstallDir, "b1", "1.0.0");
-        sandbox.StartGateway();
-        await sandbox.PairAsync();
-        Process launcher = sandbox.Launcher();
+        Process launcher = await sandbox.StartPairedLauncherAsync();
         Assert.True(sandbox.WaitFor(() => sandbox.Log("launcher.log").Contains("MCP and relay are online."), 90), sandbox.Log("launcher.log"));
 
         // A right click opens the tray menu, where Up selects its last item, Exit.

@@ -55,10 +55,7 @@ public sealed class PairingTests : IDisposable
     [Fact]
     public async Task RevokedDeviceMakesTheLauncherReopenPairing()
     {
-        sandbox.Install(sandbox.InstallDir, "b1", "1.0.0");
-        sandbox.StartGateway();
-        await sandbox.PairAsync();
-        System.Diagnostics.Process launcher = sandbox.Launcher();
+        System.Diagnostics.Process launcher = await sandbox.StartPairedLauncherAsync();
         Assert.True(sandbox.WaitFor(() => sandbox.Log("launcher.log").Contains("relay Relay connected"), 90), sandbox.Log("launcher.log"));
 
         File.WriteAllText(Path.Combine(sandbox.Home, "gateway", "devices.json"), "[]");

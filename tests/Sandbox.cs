@@ -35,8 +35,9 @@ public sealed class Sandbox : IDisposable
         start.Environment["XDG_CONFIG_HOME"] = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         Process process = Process.Start(start)!;
         started.Add(process);
-        process.OutputDataReceived += (_, line) => { lock (output) output.Add(line.Data ?? ""); };
-        process.ErrorDataReceived += (_, line) => { lock (output) output.Add(line.Data ?? ""); };
+        DataReceivedEventHandler keep = (_, line) => { lock (output) output.Add(line.Data ?? ""); };
+        process.OutputDataReceived += keep;
+        process.ErrorDataReceived += keep;
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         return process;
@@ -73,6 +74,15 @@ public sealed class Sandbox : IDisposable
         File.WriteAllText(Path.Combine(State, "settings.json"), JsonSerializer.Serialize(new { gatewayUrl = GatewayUrl, deviceId = paired.RootElement.GetProperty("deviceId").GetString(), deviceName = "test" }));
         byte[] token = Encoding.UTF8.GetBytes(paired.RootElement.GetProperty("token").GetString()!);
         File.WriteAllBytes(Path.Combine(State, "device-token.bin"), ProtectedData.Protect(token, null, DataProtectionScope.CurrentUser));
+    }
+
+    /// <summary>Installs b1, starts the gateway stand-in, pairs through it and starts the launcher.</summary>
+    public async Task<Process> StartPairedLauncherAsync()
+    {
+        Install(InstallDir, "b1", "1.0.0");
+        StartGateway();
+        await PairAsync();
+        return Launcher();
     }
 
     public string Log(string name)
