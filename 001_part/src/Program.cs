@@ -59,6 +59,7 @@ internal static class Program
     var tokenPath = Path.Combine(credentialDir, "device-token.bin");
     var logDir = Path.Combine(credentialDir, "logs");
     var logPath = Path.Combine(logDir, "launcher.log");
+    var logLock = new object();
     var updatesDir = Path.Combine(credentialDir, "updates");
     var updateFailuresDir = Path.Combine(credentialDir, "update-failures");
     var localMcpUrl = $"http://127.0.0.1:{18765}/mcp";
@@ -181,9 +182,11 @@ internal static class Program
     }
 
     // Logging never throws. Past 5,000,000 bytes the log is moved over launcher.previous.log, so
-    // at most two files are kept.
+    // at most two files are kept. The lock keeps the children's output threads from colliding on
+    // the file.
     void Log(string message)
     {
+      lock (logLock)
       try
       {
         File.AppendAllText(logPath, $"{DateTimeOffset.UtcNow:O} {message}{Environment.NewLine}");
@@ -332,7 +335,8 @@ internal static class Program
     }
 
     // Returns true only once an updater process has been started, and the caller must then exit.
-    // Every failure is logged and gives false.
+    // Every failure is logged and gives false, except in a manual check, which rethrows so that its
+    // caller can warn the user.
     async Task<bool> TryAutoUpdateAsync(Settings settings, string token, string reason)
     {
       try
@@ -395,7 +399,7 @@ internal static class Program
         Log($"Updater started for build={remote.BuildId}");
         return true;
       }
-      catch (Exception error)
+      catch (Exception error) when (reason != "manual")
       {
         Log($"Auto-update check failed: {error.Message}");
         return false;
