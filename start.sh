@@ -15,7 +15,7 @@ dotnet stubs/Gateway/bin/Debug/net10.0/Gateway.dll --state "$state" --port 5080 
 until (exec 3<>/dev/tcp/127.0.0.1/5080) 2>/dev/null; do sleep 1; done
 cert-sync --user "$state/cert.pem" > /dev/null
 if [ -z "$DISPLAY" ]; then
-  Xvfb :99 -screen 0 1280x800x24 &
+  Xvfb :99 -screen 0 1280x800x24 -noreset &
   export DISPLAY=:99
 fi
 cd "$install"
