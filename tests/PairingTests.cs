@@ -7,7 +7,7 @@ using System.Text.Json;
 public sealed class PairingTests : IDisposable
 {
     private readonly Sandbox sandbox = new Sandbox();
-    private readonly Type pairForm = Assembly.LoadFrom(Path.Combine(Sandbox.Root, "003_part", "bin", "Debug", "net48", "BrideMexPair.exe")).GetType("PairForm", true);
+    private readonly Type pairForm = Assembly.LoadFrom(Path.Combine(Sandbox.Root, "BrideMexPair", "bin", "Debug", "net48", "BrideMexPair.exe")).GetType("PairForm", true);
 
     // The pairing window runs in this process, so its LocalApplicationData is pointed at the sandbox.
     public PairingTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", sandbox.Data);
