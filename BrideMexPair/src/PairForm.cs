@@ -11,7 +11,7 @@ using System.Text.Json;
 internal sealed class PairForm : Form
 {
     private readonly bool polish = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.Equals("pl", StringComparison.OrdinalIgnoreCase);
-    private readonly string credentialDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrideMex");
+    private readonly string stateDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrideMex");
     private readonly TextBox gatewayUrlBox = new TextBox { Name = "gatewayUrl", Left = 16, Top = 36, Width = 360 };
     private readonly TextBox codeBox = new TextBox { Name = "pairingCode", Left = 16, Top = 92, Width = 160 };
     private readonly Button connectButton = new Button { Name = "connect", Left = 276, Top = 90, Width = 100 };
@@ -33,7 +33,7 @@ internal sealed class PairForm : Form
         Controls.Add(statusLabel);
         AcceptButton = connectButton;
 
-        string settingsPath = Path.Combine(credentialDir, "settings.json");
+        string settingsPath = Path.Combine(stateDir, "settings.json");
         try
         {
             if (File.Exists(settingsPath))
@@ -78,9 +78,9 @@ internal sealed class PairForm : Form
                 throw new InvalidDataException(polish ? "brama nie podała urządzenia" : "the gateway gave no device");
             }
 
-            Directory.CreateDirectory(credentialDir);
-            File.WriteAllText(Path.Combine(credentialDir, "settings.json"), JsonSerializer.Serialize(new { gatewayUrl, deviceId, deviceName = Environment.MachineName }));
-            File.WriteAllBytes(Path.Combine(credentialDir, "device-token.bin"), ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
+            Directory.CreateDirectory(stateDir);
+            File.WriteAllText(Path.Combine(stateDir, "settings.json"), JsonSerializer.Serialize(new { gatewayUrl, deviceId, deviceName = Environment.MachineName }));
+            File.WriteAllBytes(Path.Combine(stateDir, "device-token.bin"), ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
             string launcher = Path.Combine(AppContext.BaseDirectory, "LocalCommanderLauncher.exe");
             if (File.Exists(launcher))
             {

@@ -54,14 +54,14 @@ internal static class Program
     var relayScript = Path.Combine(appDir, "scripts", "public-relay-agent.mjs");
     var updaterExe = Path.Combine(installDir, "BrideMexUpdater.exe");
     var releaseInfoPath = Path.Combine(installDir, "release.json");
-    var credentialDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrideMex");
-    var settingsPath = Path.Combine(credentialDir, "settings.json");
-    var tokenPath = Path.Combine(credentialDir, "device-token.bin");
-    var logDir = Path.Combine(credentialDir, "logs");
+    var stateDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrideMex");
+    var settingsPath = Path.Combine(stateDir, "settings.json");
+    var tokenPath = Path.Combine(stateDir, "device-token.bin");
+    var logDir = Path.Combine(stateDir, "logs");
     var logPath = Path.Combine(logDir, "launcher.log");
     var logLock = new object();
-    var updatesDir = Path.Combine(credentialDir, "updates");
-    var updateFailuresDir = Path.Combine(credentialDir, "update-failures");
+    var updatesDir = Path.Combine(stateDir, "updates");
+    var updateFailuresDir = Path.Combine(stateDir, "update-failures");
     var localMcpUrl = $"http://127.0.0.1:{18765}/mcp";
     // Interval in minutes, clamped to 5..1440; a missing or non-numeric value gives 360. For
     // example, "2" becomes 5 and "5000" becomes 1440.
@@ -69,7 +69,7 @@ internal static class Program
       ? Math.Clamp(parsedUpdateCheckMinutes, 5, 24 * 60)
       : 360;
 
-    Directory.CreateDirectory(credentialDir);
+    Directory.CreateDirectory(stateDir);
     Directory.CreateDirectory(logDir);
     Directory.CreateDirectory(updatesDir);
     Directory.CreateDirectory(updateFailuresDir);
@@ -394,7 +394,7 @@ internal static class Program
         updater.ArgumentList.Add(Environment.ProcessId.ToString());
         updater.ArgumentList.Add("--install-dir");
         updater.ArgumentList.Add(installDir);
-        updater.Environment["LOCALCOMMANDER_STATE_DIR"] = credentialDir;
+        updater.Environment["LOCALCOMMANDER_STATE_DIR"] = stateDir;
         Process.Start(updater);
         Log($"Updater started for build={remote.BuildId}");
         return true;
