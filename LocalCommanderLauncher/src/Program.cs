@@ -62,7 +62,7 @@ internal static class Program
     var logLock = new object();
     var updatesDir = Path.Combine(stateDir, "updates");
     var updateFailuresDir = Path.Combine(stateDir, "update-failures");
-    var localMcpUrl = $"http://127.0.0.1:{18765}/mcp";
+    var localMcpUrl = "http://127.0.0.1:18765/mcp";
     // Interval in minutes, clamped to 5..1440; a missing or non-numeric value gives 360. For
     // example, "2" becomes 5 and "5000" becomes 1440.
     var updateCheckMinutes = int.TryParse(Environment.GetEnvironmentVariable("BRIDEMEX_UPDATE_INTERVAL_MINUTES"), out var parsedUpdateCheckMinutes)
@@ -88,7 +88,7 @@ internal static class Program
 
     if (!File.Exists(nodeExe) || !File.Exists(serverScript) || !File.Exists(relayScript))
     {
-      Log($"Runtime is incomplete.");
+      Log("Runtime is incomplete.");
       return;
     }
 
@@ -102,7 +102,7 @@ internal static class Program
       // The token is DPAPI-protected under CurrentUser scope, so it only unprotects for the same
       // Windows user; a failure lands in the catch below and reopens pairing.
       token = Encoding.UTF8.GetString(ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser));
-      // The null check is kept although of the '!' above, because Deserialize returns null for a
+      // The null check is kept despite the '!' above, because Deserialize returns null for a
       // JSON "null" document.
       if (settings is null || string.IsNullOrWhiteSpace(settings.GatewayUrl) || string.IsNullOrWhiteSpace(settings.DeviceId) || string.IsNullOrWhiteSpace(token))
         throw new InvalidDataException("Incomplete pairing settings.");
@@ -423,7 +423,7 @@ internal static class Program
       start.Environment["BRIDEMEX_GATEWAY_URL"] = settings.GatewayUrl.TrimEnd('/');
       start.Environment["BRIDEMEX_DEVICE_TOKEN"] = token;
       start.Environment["BRIDEMEX_DEVICE_ID"] = settings.DeviceId;
-      start.Environment["BRIDEMEX_PORT"] = 18765.ToString();
+      start.Environment["BRIDEMEX_PORT"] = "18765";
       start.Environment["BRIDEMEX_LOCAL_MCP_URL"] = localMcpUrl;
       if (File.Exists(pythonExe))
       {
