@@ -34,7 +34,6 @@ try
         installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "LocalCommander");
     }
     installDir = Path.GetFullPath(installDir);
-    string installDirForRollback = installDir;
 
     if (!File.Exists(installer))
     {
@@ -122,18 +121,18 @@ try
         RecordFailure(buildId, updateException);
         // Restore only when this run moved the old install aside; a fresh install with no snapshot
         // is left as the installer left it.
-        if (rollbackCreated && rollbackDir != null && installDirForRollback != null)
+        if (rollbackCreated && rollbackDir != null)
         {
-            StopProcessesInDirectory(installDirForRollback);
+            StopProcessesInDirectory(installDir);
             // The partial new install must be gone before the snapshot can be moved back into the
             // same path.
-            DeleteDirectoryWithRetry(installDirForRollback);
-            Directory.Move(rollbackDir, installDirForRollback);
+            DeleteDirectoryWithRetry(installDir);
+            Directory.Move(rollbackDir, installDir);
             rollbackCreated = false;
             Log("Rollback restored previous installation.");
-            if (File.Exists(Path.Combine(installDirForRollback, "LocalCommanderLauncher.exe")))
+            if (File.Exists(Path.Combine(installDir, "LocalCommanderLauncher.exe")))
             {
-                StartLauncher(installDirForRollback);
+                StartLauncher(installDir);
                 bool healthy = await WaitForHealthyAsync(TimeSpan.FromSeconds(60));
                 Log("Rollback health=" + (healthy ? "ok" : "failed"));
             }
